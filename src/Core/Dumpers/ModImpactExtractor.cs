@@ -751,7 +751,7 @@ namespace LorbeLia.Core.Dumpers
             foreach (MethodBase m in Harmony.GetAllPatchedMethods())
             {
                 if (m == null) continue;
-                Patches info;
+                HarmonyLib.Patches info;
                 try { info = Harmony.GetPatchInfo(m); } catch { continue; }
                 if (info == null) continue;
 

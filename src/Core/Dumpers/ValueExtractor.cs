@@ -9,8 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using LorbeLia.Core.Commands;
-using LorbeLia.Core.Interop;
-using LorbeLia.Core.Services;
 
 namespace LorbeLia.Core.Dumpers
 {
