@@ -18,6 +18,8 @@ namespace BepInEx.Bootstrap
         public static void Start()
         {
             PluginInfos.Clear();
+            Directory.CreateDirectory(Paths.BepInExRootPath);
+            File.WriteAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), "");
             ManualLogSource log = new ManualLogSource("BepInEx");
             Directory.CreateDirectory(Paths.PluginPath);
             GameObject manager = new GameObject("BepInEx_Manager");

@@ -66,10 +66,10 @@ namespace BepInEx
         /// <summary>Where BepInEx.dll itself lies.</summary>
         public static string BepInExAssemblyDirectory => Path.GetDirectoryName(typeof(Paths).Assembly.Location);
 
-        public static void SetGamePaths(string executablePath, string managedPath)
+        public static void SetGamePaths(string gameRootPath, string executablePath, string managedPath)
         {
-            ExecutablePath = Path.GetFullPath(executablePath);
-            GameRootPath = Path.GetDirectoryName(ExecutablePath);
+            GameRootPath = Path.GetFullPath(gameRootPath);
+            ExecutablePath = executablePath;
             ManagedPath = managedPath;
         }
     }

@@ -177,7 +177,8 @@ namespace UnityEngine
         {
             Component c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
-            Engine.Awaken(c);
+            // A prefab asset is not awake; its scene copies are.
+            if (scene.IsValid()) Engine.Awaken(c);
             return c;
         }
 
