@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -66,7 +67,8 @@ namespace LorbeLia.Tests
 
         public void RunUntilIdle()
         {
-            for (int i = 0; i < 100000 && Engine.HasCoroutines && !Engine.QuitRequested; i++) m_host.Frame();
+            Stopwatch clock = Stopwatch.StartNew();
+            while (Engine.HasCoroutines && !Engine.QuitRequested && clock.Elapsed.TotalSeconds < 120) m_host.Frame();
         }
 
         /// <summary>Types the line, runs until the dump is done, and returns its folder.</summary>

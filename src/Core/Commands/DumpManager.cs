@@ -389,8 +389,8 @@ namespace LorbeLia.Core.Commands
                 if (comp is ZNetView)
                 {
                     var z = (ZNetView)comp;
-                    // A hash of the prefab name string, computed here.
-                    c["PrefabHash"] = z.GetPrefabName().GetHashCode();
+                    // The game's stable hash of the prefab name, the same PrefabHash a ZDO carries.
+                    c["PrefabHash"] = LorbeLia.Core.Compat.GameShape.StableHash(z.GetPrefabName());
                 }
                 compList.Add(c);
             }
