@@ -62,7 +62,8 @@ namespace LorbeLia.Tests
             Assert.Equal((4, 3, 1, 0), ((int)summary["Plugins"], (int)summary["Ok"], (int)summary["Broken"], (int)summary["Bridged"]));
             Assert.Equal(new[] { "file:Broken.dll" }, summary["BrokenPlugins"].Select(x => (string)x));
             // With the active-area override off nothing of the game is patched.
-            Assert.DoesNotContain(records, r => (string)r["Kind"] == "HarmonyPatch" && ((string)r["Target"]).StartsWith("ZNetScene::"));
+            Assert.DoesNotContain(records, r => (string)r["Kind"] == "HarmonyPatch"
+                && r["Prefixes"].Any(p => ((string)p).StartsWith("weldevex.theeye -> ", StringComparison.Ordinal)));
 
             string report = File.ReadAllText(Path.Combine(dir, "Huginn_Report.md"));
             string impact = report.Substring(report.IndexOf("## Mod impact", StringComparison.Ordinal));
@@ -84,6 +85,13 @@ namespace LorbeLia.Tests
             Patch(m, "Ok", Attr(m, typeof(HarmonyPatch), typeNameArgs, zns, "GetPrefab", str));
             Patch(m, "Merged", Attr(m, typeof(HarmonyPatch), new[] { typeof(Type) }, zns),
                 Attr(m, typeof(HarmonyPatch), new[] { typeof(string), typeof(Type[]) }, "GetPrefab", new[] { m.TypeSystem.Int32 }));
+            // A later attribute's method type, argument types and null (naming nothing) merge as in Harmony.
+            Patch(m, "Retyped", Attr(m, typeof(HarmonyPatch), new[] { typeof(Type), typeof(MethodType), typeof(Type[]) }, zns, MethodType.Enumerator, str),
+                Attr(m, typeof(HarmonyPatch), new[] { typeof(string), typeof(MethodType) }, "GetPrefab", MethodType.Normal));
+            Patch(m, "Unvaried", Attr(m, typeof(HarmonyPatch), new[] { typeof(Type), typeof(string), typeof(Type[]), typeof(ArgumentType[]) },
+                zns, "GetPrefab", new[] { m.TypeSystem.Int32 }, new[] { ArgumentType.Ref }), Attr(m, typeof(HarmonyPatch), new[] { typeof(Type[]) }, (object)str));
+            Patch(m, "NullArgs", Attr(m, typeof(HarmonyPatch), new[] { typeof(Type), typeof(Type[]) }, zns, str),
+                Attr(m, typeof(HarmonyPatch), new[] { typeof(string), typeof(Type[]) }, "GetPrefab", null));
             Patch(m, "NoMethod", Attr(m, typeof(HarmonyPatch), typeName, zns, "NoSuchMethod"));
             Patch(m, "NoType", Attr(m, typeof(HarmonyPatch), typeName, gone, "Update"));
             Patch(m, "Ambiguous", Attr(m, typeof(HarmonyPatch), typeName, zns, "GetPrefab"));
@@ -99,7 +107,7 @@ namespace LorbeLia.Tests
 
             Assert.Equal("broken", (string)rec["Status"]);
             JObject targets = (JObject)rec["PatchTargets"];
-            Assert.Equal((2, 3), ((int)targets["Ok"], (int)targets["Unchecked"]));
+            Assert.Equal((5, 3), ((int)targets["Ok"], (int)targets["Unchecked"]));
             Assert.Equal(new[] { "Mods.Ambiguous ambiguous", "Mods.NoMethod method-missing", "Mods.NoOverload overload-missing", "Mods.NoType type-missing" },
                 targets["Problems"].Select(p => (string)p["PatchClass"] + " " + (string)p["Status"]).OrderBy(s => s, StringComparer.Ordinal));
             Assert.Equal("ZNetScene::GetPrefab(System.Single)", (string)targets["Problems"].Single(p => (string)p["Status"] == "overload-missing")["Target"]);
@@ -188,7 +196,7 @@ namespace LorbeLia.Tests
         {
             DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
             resolver.AddSearchDirectory(AppContext.BaseDirectory);
-            ModuleDefinition m = AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition(name, new Version(1, 0)), name,
+            ModuleDefinition m = AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition(name, new System.Version(1, 0)), name,
                 new ModuleParameters { Kind = ModuleKind.Dll, AssemblyResolver = resolver }).MainModule;
             m.Types.Add(new TypeDefinition("Mods", "Mod", TypeAttributes.Public | TypeAttributes.Class, m.TypeSystem.Object));
             return m;
