@@ -65,7 +65,7 @@ if (IsForbidden(type))
 return;
 // A destroyed Unity object compares equal to null through Unity's operator, so it is skipped
 // before being reported.
-if (((obj is UnityEngine.Object) ? ((UnityEngine.Object)(obj as UnityEngine.Object)) : null) != null)
+if ((object)(obj as UnityEngine.Object) != null)
     {
 if (((UnityEngine.Object)(obj as UnityEngine.Object)) == null || !_visited.Add(obj))
  return;
