@@ -23,7 +23,9 @@ namespace Game
 
         public static void Load(string path, bool dedicated)
         {
-            JObject file = JObject.Parse(File.ReadAllText(path));
+            // Strings stay as written, dates included.
+            JObject file = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(path),
+                new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             s_prefabs.Clear();
             s_assets.Clear();
             List<(UnityEngine.Object, JObject)> fill = new List<(UnityEngine.Object, JObject)>();
