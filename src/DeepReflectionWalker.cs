@@ -74,17 +74,19 @@ return;
 onField(path, obj);
 foreach (FieldInfo item in SafeFields(type))
 {
+// Only the field read is guarded: what the callback throws for a nested object reaches the caller.
+object value = null;
 try
  {
-object value = item.GetValue(obj);
+value = item.GetValue(obj);
+ }
+catch
+ {
+}
 if (value != null)
 {
 string path2 = path + "." + item.Name;
 WalkInternal(value, path2, depth + 1, onField);
-}
- }
-catch
- {
 }
 }
 IEnumerable enumerable = obj as IEnumerable;

@@ -56,11 +56,12 @@ namespace LorbeLia.Core
             w.WriteLine("EnumValues:");
             if (type.IsEnum)
             {
-                // Each value is cast to int before it is printed.
+                // Each value is converted to the enum's underlying type, so it prints as a number
+                // whatever that type is.
                 var names  = Enum.GetNames(type);
                 var values = Enum.GetValues(type);
                 for (int i = 0; i < names.Length; i++)
-                    w.WriteLine($"{names[i]} = {(int)values.GetValue(i)}");
+                    w.WriteLine($"{names[i]} = {Convert.ChangeType(values.GetValue(i), Enum.GetUnderlyingType(type))}");
             }
             else w.WriteLine("<none>");
 
@@ -111,10 +112,16 @@ namespace LorbeLia.Core
 
             w.WriteLine("RequiredComponents:");
             // RequireComponent is matched with inherit=true, so attributes declared on base
-            // classes are listed too.
-            var reqs = type.GetCustomAttributes(true)
+            // classes are listed too. Attribute types that cannot be resolved list none, as in
+            // SafeGetCustomAttributes.
+            UnityEngine.RequireComponent[] reqs;
+            try
+            {
+                reqs = type.GetCustomAttributes(true)
                            .OfType<UnityEngine.RequireComponent>()
                            .ToArray();
+            }
+            catch { reqs = new UnityEngine.RequireComponent[0]; }
             if (reqs.Length == 0) w.WriteLine("<none>");
             else foreach (var r in reqs)
             {

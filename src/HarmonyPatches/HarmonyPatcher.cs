@@ -39,22 +39,22 @@ namespace LorbeLia.HarmonyPatches
                 return 0;
             }
 
-            // If exact name not found, attempt fuzzy matching by name similarity.
+            // If exact name not found, name the similarly named methods; none of them is patched.
             if (methods.Length == 0)
             {
-                // This runs only when no method has the exact ordinal name. Every similar name
-                // found is patched with the same prefix, postfix and transpiler. For example,
-                // "Update" also pulls in "LateUpdate" and "FixedUpdate" because they contain it.
-                methods = FindSimilarNamedMethods(targetType, methodName).ToArray();
-                if (methods.Length == 0)
+                // This runs only when no method has the exact ordinal name. A similar name is
+                // another method: "Update" finds "LateUpdate" and "FixedUpdate" because they
+                // contain it. They are only listed, to help find a renamed target.
+                var similar = FindSimilarNamedMethods(targetType, methodName).ToArray();
+                if (similar.Length == 0)
                 {
                     LoggerDebug($"PatchAllOverloads: no methods named or similar to '{methodName}' found on {targetType.FullName}.");
-                    return 0;
                 }
                 else
                 {
-                    LoggerWarning($"PatchAllOverloads: exact method '{methodName}' not found on {targetType.FullName}. Using {methods.Length} similar method(s): {string.Join(", ", methods.Select(m => m.Name))}");
+                    LoggerWarning($"PatchAllOverloads: exact method '{methodName}' not found on {targetType.FullName}; nothing patched. {similar.Length} similar method(s): {string.Join(", ", similar.Select(m => m.Name))}");
                 }
+                return 0;
             }
 
             int patched = 0;
@@ -86,7 +86,7 @@ namespace LorbeLia.HarmonyPatches
 
         /// <summary>
         /// Patch a specific overload matching (optional) method name and parameter types. If the specific overload
-        /// isn't found, attempts a fallback match by shape (name similarity + same parameter count).
+        /// isn't found, attempts a fallback match by shape (same name + same parameter count).
         /// Returns true on success.
         /// </summary>
         public static bool PatchSpecificOverload(Harmony harmony, Type targetType, string methodName, Type[] parameterTypes, HarmonyMethod? prefix = null, HarmonyMethod? postfix = null, HarmonyMethod? transpiler = null)
@@ -117,12 +117,11 @@ namespace LorbeLia.HarmonyPatches
                 return false;
             }
 
-            // If exact overload not found, try signature-shape fallback (name similarity + parameter count)
+            // If exact overload not found, try signature-shape fallback (same name + parameter count)
             if (target == null)
             {
-                // The fallback can return a method with a different name. It first prefers
-                // identical parameter types, then only an equal parameter count, with the nearest
-                // name ranked first in each tier.
+                // The fallback keeps the method name. It first prefers identical parameter types,
+                // then only an equal parameter count.
                 target = FindMethodBySignatureShape(targetType, methodName, parameterTypes);
                 if (target == null)
                 {
@@ -224,11 +223,21 @@ namespace LorbeLia.HarmonyPatches
             {
                 if (type == null || !type.IsClass) continue;
 
-                // Identify attributes that look like Harmony patches
-                var patchAttrs = type.GetCustomAttributes(inherit: false)
-                                    .Where(a => a.GetType().FullName?.StartsWith("HarmonyLib.HarmonyPatch") == true
-                                             || a.GetType().FullName?.Contains("HarmonyPatch") == true)
-                                    .ToArray();
+                // Identify attributes that look like Harmony patches. A class whose attribute
+                // types cannot be loaded is skipped, like a class that fails below.
+                object[] patchAttrs;
+                try
+                {
+                    patchAttrs = type.GetCustomAttributes(inherit: false)
+                                     .Where(a => a.GetType().FullName?.StartsWith("HarmonyLib.HarmonyPatch") == true
+                                              || a.GetType().FullName?.Contains("HarmonyPatch") == true)
+                                     .ToArray();
+                }
+                catch (Exception ex)
+                {
+                    LoggerWarning($"PatchAllSafe: error reading attributes of {type.FullName}: {ex.Message}");
+                    continue;
+                }
 
                 // The match is a substring test on the attribute's full name, so HarmonyPatchAll
                 // and any other attribute whose type name contains "HarmonyPatch" also qualify
@@ -264,7 +273,8 @@ namespace LorbeLia.HarmonyPatches
             int patchedCount = 0;
 
             // If the patch class uses the HarmonyPatchAll attribute we want to avoid applying to everything.
-            if (patchAttrs.Any(a => a.GetType().Name == "HarmonyPatchAllAttribute"))
+            // Harmony names the type HarmonyPatchAll, without the Attribute suffix.
+            if (patchAttrs.Any(a => a.GetType().Name is "HarmonyPatchAll" or "HarmonyPatchAllAttribute"))
             {
                 // The class is skipped completely. PatchClassProcessor is not run for it either.
                 LoggerDebug($"SafePatchClass: skipping HarmonyPatchAll on {patchClass.FullName} (too broad).");
@@ -387,7 +397,7 @@ namespace LorbeLia.HarmonyPatches
             // Build HarmonyMethods for prefix/postfix/transpiler from the patchClass (if provided)
             HarmonyMethod? prefix = GetHarmonyMethodFromPatchClass(patchClass, "Prefix");
             // Patch methods are looked up by exact name only. An overloaded Prefix makes GetMethod
-            // throw, and that turns into null in GetHarmonyMethodFromPatchClass.
+            // throw, and that turns into null with a warning in GetHarmonyMethodFromPatchClass.
             HarmonyMethod? postfix = GetHarmonyMethodFromPatchClass(patchClass, "Postfix");
             HarmonyMethod? transpiler = GetHarmonyMethodFromPatchClass(patchClass, "Transpiler");
 
@@ -466,8 +476,9 @@ namespace LorbeLia.HarmonyPatches
                 // Create HarmonyMethod descriptor from MethodInfo so Harmony's Patch API can accept it
                 return new HarmonyMethod(mi);
             }
-            catch
+            catch (Exception ex)
             {
+                LoggerWarning($"SafePatchClass: {patchClass.FullName}.{methodName} not used: {ex.Message}");
                 return null;
             }
         }
@@ -579,8 +590,8 @@ namespace LorbeLia.HarmonyPatches
         }
 
         /// <summary>
-        /// Attempt to find a method by a "signature shape" (method name similar + same parameter count).
-        /// If multiple candidates found, return the one with the smallest edit distance.
+        /// Attempt to find a method by a "signature shape" (same method name + same parameter count).
+        /// A method under another name is never returned.
         /// </summary>
         private static MethodInfo? FindMethodBySignatureShape(Type type, string originalName, Type[] parameterTypes)
         {
@@ -596,8 +607,8 @@ namespace LorbeLia.HarmonyPatches
 
             string target = originalName.ToLowerInvariant();
 
-            // First preference: exactly matching parameter types and nearest name
-            var candidates = methods.Where(m => ParametersMatchExactly(m, parameterTypes))
+            // First preference: exactly matching parameter types under the same name
+            var candidates = methods.Where(m => m.Name == originalName && ParametersMatchExactly(m, parameterTypes))
                                     .OrderBy(m => LevenshteinDistance(m.Name.ToLowerInvariant(), target));
 
             // OrderBy is stable, so candidates with equal distance keep the order GetMethods
@@ -605,12 +616,12 @@ namespace LorbeLia.HarmonyPatches
             var best = candidates.FirstOrDefault();
             if (best != null) return best;
 
-            // Second preference: same parameter count but any name
-            var sameCount = methods.Where(m => m.GetParameters().Length == parameterTypes.Length)
+            // Second preference: same name and parameter count, other parameter types
+            var sameCount = methods.Where(m => m.Name == originalName && m.GetParameters().Length == parameterTypes.Length)
                                    .OrderBy(m => LevenshteinDistance(m.Name.ToLowerInvariant(), target));
 
-            // Names are ignored except for ranking. With an empty parameter list, any
-            // parameterless method on the type can be returned.
+            // With an empty parameter list, only a parameterless overload of the same name can be
+            // returned.
             return sameCount.FirstOrDefault();
         }
 

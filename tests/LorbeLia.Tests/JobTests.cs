@@ -85,6 +85,12 @@ namespace LorbeLia.Tests
         public void Dump_options_drop_their_parts_and_bad_ones_are_reported()
         {
             using GameFixture game = GameFixture.Start();
+            // A dump folder that cannot be made fails that dump alone.
+            string dumps = Path.Combine(game.Root, "BepInEx", "config", "LorbeLia_Dumps");
+            File.WriteAllText(dumps, "");
+            game.Type("dump_eye");
+            Assert.Contains("dump_eye failed", game.Log);
+            File.Delete(dumps);
             game.Type("dump_eye nozdo noscene noml nodiff bogus baseline=/no/such/dir", "dump_eye");
             Assert.Contains("Unknown option 'bogus' ignored", game.Output);
             Assert.Contains("Baseline directory not found: /no/such/dir", game.Output);
@@ -111,6 +117,8 @@ namespace LorbeLia.Tests
             Assert.True(File.Exists(Path.Combine(second, "Huginn_Diff_Report.jsonl")));
             Assert.Equal("Huginn_Summary.json", (string)GameFixture.Manifest(second)["HuginnSummary"]);
             Assert.Equal(0, (int)summary["Files"]["Prefabs_Dump.json"]["Changed"]);
+            // The Deer's date-like tag is text on both sides.
+            Assert.Equal(0, (int)summary["Files"]["ZDO_Dump.json"]["Changed"]);
 
             // A baseline that had a type, a method under another name with the same body, and a console command.
             string baseline = Path.Combine(game.Root, "baseline");

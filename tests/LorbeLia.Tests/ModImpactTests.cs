@@ -121,11 +121,17 @@ namespace LorbeLia.Tests
             {
                 TypeDefinition zns = game.MainModule.GetType("ZNetScene");
                 zns.Methods.Remove(zns.Methods.Single(x => x.Name == "GetPrefab" && x.Parameters[0].ParameterType.FullName == "System.String"));
+                TypeDefinition extra = game.MainModule.GetType("ZDOExtraData");
+                extra.Methods.Remove(extra.Methods.Single(x => x.Name == "GetData"));
                 game.Write(Path.Combine(managed, "assembly_valheim.dll"));
             }
             ModuleDefinition m = Dll("Shimmed");
             Calls(m, m.ImportReference(typeof(ZNetScene).GetMethod("GetPrefab", new[] { typeof(string) })));
             Save(m, scan);
+            // Its parameters are generic types of two arguments: List<KeyValuePair<int, float>> and so on.
+            ModuleDefinition generic = Dll("Generic");
+            Calls(generic, generic.ImportReference(typeof(ZDOExtraData).GetMethod("GetData")));
+            Save(generic, scan);
 
             using var fixture = GameFixture.Start();
             string oldManaged = BepInEx.Paths.ManagedPath, oldCwd = Directory.GetCurrentDirectory();
@@ -149,6 +155,7 @@ namespace LorbeLia.Tests
             JObject bridged = (JObject)Assert.Single((JArray)rec["Bridged"]);
             Assert.Equal("UnityEngine.GameObject ZNetScene::GetPrefab(System.String)", (string)bridged["Ref"]);
             Assert.Equal("present in memory but not on disk (injected by a preloader patcher)", (string)bridged["ResolvedBy"]);
+            Assert.Equal("bridged", (string)Plugin(records, "file:Generic.dll")["Status"]);
             Assert.Equal(0, (int)records.Last["Broken"]);
             Assert.True((int)records.Last["Bridged"] >= 1);
         }

@@ -196,6 +196,27 @@ namespace LorbeLia.Tests
             Assert.Equal("11aabbccddeeff00:40", (string)r["NewValue"]);
         }
 
+        // ---- ValueExtractor: the byte cap ----
+
+        [Fact]
+        public void Values_stop_before_the_next_entry_once_the_cap_is_reached()
+        {
+            using GameFixture game = GameFixture.Start();
+            JArray Values(int maxBytes)
+            {
+                MemoryStream ms = new MemoryStream();
+                using (StreamWriter w = new StreamWriter(ms))
+                {
+                    System.Collections.IEnumerator e = new ValueExtractor().ExtractData(w, maxBytes);
+                    while (e.MoveNext()) { }
+                }
+                return JArray.Parse("[" + Encoding.UTF8.GetString(ms.ToArray()) + "]");
+            }
+
+            Assert.True(Values(int.MaxValue).Count > 1);
+            Assert.Single(Values(1));
+        }
+
         // ---- IlFingerprint.Compute ----
 
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]

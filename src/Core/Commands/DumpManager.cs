@@ -90,6 +90,10 @@ namespace LorbeLia.Core.Commands
                 return;
             }
 
+            // Created before any state is set, so a folder that cannot be made leaves no dump
+            // marked as running.
+            Directory.CreateDirectory(dumpRoot);
+
             // Set before the coroutine is started and cleared only in DumpRoutine's finally block.
             _isRunning = true;
             _cancelRequested = false;
@@ -97,8 +101,6 @@ namespace LorbeLia.Core.Commands
             _overallProgress = 0;
             _currentPhase = "Initializing";
             LastDumpRoot = dumpRoot;
-
-            Directory.CreateDirectory(dumpRoot);
 
             // Runs on the shared coroutine holder (see CoroutineRunner).
             CoroutineRunner.Run(DumpRoutine(dumpRoot, options));
@@ -152,9 +154,9 @@ namespace LorbeLia.Core.Commands
                 }
                 yield return null;
 
-                // Megabytes to bytes, e.g. 512 gives 536,870,912. A result of zero or less falls
-                // back to 1 GB.
-                int maxBytes = WeldevexConfig.DumpMaxFileSizeMB.Value * 1024 * 1024;
+                // Megabytes to bytes, e.g. 512 gives 536,870,912; 2048 MB and more give the
+                // largest int. A result of zero or less falls back to 1 GB.
+                int maxBytes = (int)Math.Min(WeldevexConfig.DumpMaxFileSizeMB.Value * 1024L * 1024L, int.MaxValue);
                 if (maxBytes <= 0) maxBytes = 1024 * 1024 * 1024; // 1GB default
 
                 // List order sets the order of the standard files and of the records in the zip,

@@ -190,6 +190,8 @@ internal static class HuginnMarkdown
         foreach (var r in rows) foreach (var u in (r["Unresolved"] as JArray ?? new JArray()).OfType<JObject>())
         {
             var key = (string)u["Ref"];
+            // An entry without a reference names nothing to bridge.
+            if (key == null) continue;
             if (!tally.TryGetValue(key, out var who)) tally[key] = who = new List<string>();
             who.Add((string)r["Name"] ?? (string)r["Plugin"]);
         }

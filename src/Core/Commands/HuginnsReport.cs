@@ -295,7 +295,7 @@ namespace LorbeLia.Core.Commands
                                 continue;
                             }
                             matched.Add(key);
-                            var oldRec = JObject.Parse(oldText);
+                            var oldRec = ParseRecord(oldText);
                             // Fields that exist on only one side are stripped from both records
                             // before comparing. ADDED records keep every field because they return
                             // before this point.
@@ -330,7 +330,7 @@ namespace LorbeLia.Core.Commands
                             if (matched.Contains(key)) continue;
                             removed++;
                             var rmRec = new JObject();
-                            JObject oldRec = JObject.Parse(oldMap[key]);
+                            JObject oldRec = ParseRecord(oldMap[key]);
                             rmRec["File"] = name;
                             rmRec["Change"] = "REMOVED";
                             rmRec["Key"] = key;
@@ -789,6 +789,17 @@ namespace LorbeLia.Core.Commands
                     if (reader.TokenType != JsonToken.StartObject || reader.Depth != 1) continue;
                     yield return JObject.Load(reader);
                 }
+            }
+        }
+
+        // One record kept as text, read back the way ReadRecords reads it.
+        private static JObject ParseRecord(string text)
+        {
+            using (var reader = new JsonTextReader(new StringReader(text)))
+            {
+                reader.DateParseHandling = DateParseHandling.None;
+                reader.FloatParseHandling = FloatParseHandling.Double;
+                return JObject.Load(reader);
             }
         }
 

@@ -267,7 +267,7 @@ public class ApiExtractor : IDataExtractor
         o["IsSealed"] = t.IsSealed;
         o["IsNested"] = t.IsNested;
         // Top-level types can only be public or internal.
-        o["Visibility"] = t.IsNested ? (t.IsNestedPublic ? "public" : t.IsNestedFamily ? "protected" : t.IsNestedAssembly ? "internal" : "private") : (t.IsPublic ? "public" : "internal");
+        o["Visibility"] = t.IsNested ? (t.IsNestedPublic ? "public" : t.IsNestedFamily ? "protected" : t.IsNestedAssembly ? "internal" : t.IsNestedFamORAssem ? "protected internal" : t.IsNestedFamANDAssem ? "private protected" : "private") : (t.IsPublic ? "public" : "internal");
         o["IsGenericType"] = t.IsGenericType;
         if (t.IsGenericType) o["GenericArguments"] = new JArray((object)t.GetGenericArguments().Select(a => a.Name).ToList());
         o["BaseType"] = TypeName(t.BaseType);

@@ -249,7 +249,7 @@ namespace LorbeLia.Core.Dumpers
                         // Each target is read only while it still fits in the body.
                         var sb2 = new StringBuilder("->[");
                         // A zero or negative count reads no targets.
-                        for (int k = 0; k < n && i + 4 <= il.Length; k++, i += 4) sb2.Append(BitConverter.ToInt32(il, i)).Append(',');
+                        for (int k = 0; k < n && i + 4 <= il.Length; k++, i += 4) sb2.Append(BitConverter.ToInt32(il, i).ToString(CultureInfo.InvariantCulture)).Append(',');
                         operand = sb2.Append(']').ToString();
                         break;
                     }

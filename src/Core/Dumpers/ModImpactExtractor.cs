@@ -412,7 +412,7 @@ namespace LorbeLia.Core.Dumpers
                     // "System.Void Foo::Bar(System.Int32,System.String)" gives the return type
                     // "System.Void", the name "Bar" and the parameters "System.Int32" and
                     // "System.String". An empty "()" gives no parameters, because empty entries
-                    // are dropped.
+                    // are dropped. Commas inside a generic argument list do not split.
                     string rtype = u.Ref.Substring(0, u.Ref.IndexOf(' '));
                     int paren = u.Ref.IndexOf('(', u.Ref.IndexOf("::", StringComparison.Ordinal));
                     string mname = u.Ref.Substring(u.Ref.IndexOf("::", StringComparison.Ordinal) + 2,
@@ -420,7 +420,7 @@ namespace LorbeLia.Core.Dumpers
                     // A generic method reference carries its arguments in the name, as in
                     // "Bar<System.Int32>". Reflection names it just "Bar".
                     int generic = mname.IndexOf('<'); if (generic >= 0) mname = mname.Substring(0, generic);
-                    string[] pnames = u.Ref.Substring(paren + 1, u.Ref.Length - paren - 2).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] pnames = SplitParameters(u.Ref.Substring(paren + 1, u.Ref.Length - paren - 2));
 
                     // Constructors are searched too, because a ".ctor" reference is a
                     // MethodReference. Their return type is never compared.
@@ -452,6 +452,24 @@ namespace LorbeLia.Core.Dumpers
                 return true;
             }
             catch { return false; }
+        }
+
+        /// <summary>
+        /// A Cecil parameter list split at its top-level commas, empty entries dropped:
+        /// "System.Int32,Dictionary`2&lt;System.String,System.Int32&gt;" gives two.
+        /// </summary>
+        private static string[] SplitParameters(string list)
+        {
+            List<string> parts = new List<string>();
+            int depth = 0, start = 0;
+            for (int i = 0; i < list.Length; i++)
+            {
+                if (list[i] == '<') depth++;
+                else if (list[i] == '>') depth--;
+                else if (list[i] == ',' && depth == 0) { parts.Add(list.Substring(start, i - start)); start = i + 1; }
+            }
+            parts.Add(list.Substring(start));
+            return parts.Where(p => p.Length > 0).ToArray();
         }
 
         private static Type LiveType(TypeReference tr)
@@ -816,7 +834,8 @@ namespace LorbeLia.Core.Dumpers
 
             // One resolver serves every target, so an assembly it has resolved is reused for the
             // next scan. It must be set up before the first Scan.
-            DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
+            // Disposed when the scan ends, which releases the assemblies it holds open.
+            using DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
             HashSet<string> searchDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             Action<string> addDir = d =>
             {

@@ -30,6 +30,11 @@ namespace LorbeLia.Core.Dumpers
         IEnumerator Extract(StreamWriter writer, bool minifiedJsonl, int maxBytes)
         {
             bool isFirst = true;
+            // Approximate size of the indented file, counted as CallGraphExtractor counts it: UTF-16
+            // characters plus two for the separator. Once it reaches maxBytes, each section's loop
+            // stops before its next entry, so the last entry written may pass the cap. The zip
+            // pass has no cap.
+            long written = 0;
 
             void WriteEntry(JObject obj)
             {
@@ -42,7 +47,9 @@ namespace LorbeLia.Core.Dumpers
                 // here. In minified mode each entry is one line with no separator. isFirst is
                 // shared by all sections, so the separator also falls between sections.
                 if (!isFirst) writer.Write(",\n");
-                writer.Write(obj.ToString(Formatting.Indented));
+                string text = obj.ToString(Formatting.Indented);
+                writer.Write(text);
+                written += text.Length + 2;
                 isFirst = false;
             }
 
@@ -58,7 +65,7 @@ namespace LorbeLia.Core.Dumpers
                     {
                         // Cancellation is checked before each entry, so a stop leaves the last
                         // written entry complete.
-                        if (DumpManager._cancelRequested) yield break;
+                        if (DumpManager._cancelRequested || written >= maxBytes) yield break;
                         if (itemGo != null)
                         {
                             var drop = itemGo.GetComponent<ItemDrop>();
@@ -98,7 +105,7 @@ namespace LorbeLia.Core.Dumpers
                     int count = 0;
                     foreach (var recipe in odb.m_recipes)
                     {
-                        if (DumpManager._cancelRequested) yield break;
+                        if (DumpManager._cancelRequested || written >= maxBytes) yield break;
                         if (recipe != null)
                         {
                             var entry = new JObject();
@@ -121,7 +128,7 @@ namespace LorbeLia.Core.Dumpers
                     int count = 0;
                     foreach (var se in odb.m_StatusEffects)
                     {
-                        if (DumpManager._cancelRequested) yield break;
+                        if (DumpManager._cancelRequested || written >= maxBytes) yield break;
                         if (se != null)
                         {
                             var entry = new JObject();
@@ -152,7 +159,7 @@ namespace LorbeLia.Core.Dumpers
                 int count = 0;
                 foreach (var prefab in ZNetScene.instance.m_prefabs)
                 {
-                    if (DumpManager._cancelRequested) yield break;
+                    if (DumpManager._cancelRequested || written >= maxBytes) yield break;
                     if (prefab != null)
                     {
                         var entry = new JObject();
@@ -211,7 +218,7 @@ namespace LorbeLia.Core.Dumpers
                     int count = 0;
                     foreach (var veg in ZoneSystem.instance.m_vegetation)
                     {
-                        if (DumpManager._cancelRequested) yield break;
+                        if (DumpManager._cancelRequested || written >= maxBytes) yield break;
                         if (veg != null)
                         {
                             var entry = new JObject();
@@ -232,7 +239,7 @@ namespace LorbeLia.Core.Dumpers
                     int count = 0;
                     foreach (var loc in ZoneSystem.instance.m_locations)
                     {
-                        if (DumpManager._cancelRequested) yield break;
+                        if (DumpManager._cancelRequested || written >= maxBytes) yield break;
                         if (loc != null)
                         {
                             var entry = new JObject();
