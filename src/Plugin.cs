@@ -18,7 +18,7 @@ using Object = UnityEngine.Object;
 
 namespace LorbeLia
 {
-[BepInPlugin("weldevex.theeye", "Weldevex's Eye", "2.3.3")]
+[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 public sealed class Plugin : BaseUnityPlugin
 {
 public const string PluginGuid = "weldevex.theeye";
@@ -40,20 +40,20 @@ WeldevexLogger.Initialize(base.Logger);
 try
 {
 WeldevexConfig.Bind(base.Config);
-_log.LogInfo((object)"[Eye] WeldevexConfig bound.");
-// Same id as PluginGuid. UnpatchSelf in OnDestroy removes only patches under this id.
-_harmony = new Harmony("weldevex.theeye");
+_log.LogInfo("[Eye] WeldevexConfig bound.");
+// UnpatchSelf in OnDestroy removes only patches under this id.
+_harmony = new Harmony(PluginGuid);
 // The probe has its own catch, so a failed probe only logs and startup continues.
 try
  {
- JObject jObject = GameShape.Probe();
- List<string> list = GameShape.Missing(jObject);
- int num = GameShape.MemberCount(jObject);
- if (list.Count == 0)
-WeldevexLogger.Info($"[Eye.Compat] All {num} expected game members present. ZDO data via {jObject["ZdoDataStrategy"]}.");
+ JObject shape = GameShape.Probe();
+ List<string> missing = GameShape.Missing(shape);
+ int memberCount = GameShape.MemberCount(shape);
+ if (missing.Count == 0)
+WeldevexLogger.Info($"[Eye.Compat] All {memberCount} expected game members present. ZDO data via {shape["ZdoDataStrategy"]}.");
  else
-WeldevexLogger.Warn($"[Eye.Compat] {list.Count} of {num} expected game members MISSING on this build: {string.Join(", ", list)}. ZDO data via {jObject["ZdoDataStrategy"]}. A member with no fallback leaves its field out of the dump; see Manifest.json Compatibility.");
- WeldevexLogger.Info("[Eye.Compat] Build shape: " + GameShape.ShapeSummary(jObject));
+WeldevexLogger.Warn($"[Eye.Compat] {missing.Count} of {memberCount} expected game members MISSING on this build: {string.Join(", ", missing)}. ZDO data via {shape["ZdoDataStrategy"]}. A member with no fallback leaves its field out of the dump; see Manifest.json Compatibility.");
+ WeldevexLogger.Info("[Eye.Compat] Build shape: " + GameShape.ShapeSummary(shape));
  }
  catch (Exception ex)
  {
@@ -70,17 +70,17 @@ if (WeldevexConfig.ForceGlobalActiveArea.Value)
 _harmony.PatchAll();
 WeldevexLogger.Info("[Eye] General Harmony patches applied.");
 EyeCommands.Initialize(base.Logger);
-GameObject gameObject = new GameObject("EyeUIManager");
-gameObject.AddComponent<Core.UI.EyeUIManager>();
-gameObject.AddComponent<AutoDumpTrigger>();
-Object.DontDestroyOnLoad(gameObject);
-_log.LogInfo((object)"[Eye] Plugin 2.3.3 initialization complete. Weldevex's Eye is now watching.");
+GameObject uiObject = new GameObject("EyeUIManager");
+uiObject.AddComponent<Core.UI.EyeUIManager>();
+uiObject.AddComponent<AutoDumpTrigger>();
+Object.DontDestroyOnLoad(uiObject);
+_log.LogInfo("[Eye] Plugin 2.3.3 initialization complete. Weldevex's Eye is now watching.");
 }
-catch (Exception ex2)
+catch (Exception ex)
 {
 // Any failure before this point skips every later step. For example, if PatchAll throws, the UI
 // manager is never created.
-_log.LogError((object)$"[Eye] Plugin initialization failed: {ex2}");
+_log.LogError($"[Eye] Plugin initialization failed: {ex}");
 }
 }
 
@@ -89,24 +89,24 @@ private void ApplyActiveAreaOverride()
 try
 {
 WeldevexLogger.Info("[Eye] Applying ZNetScene Area Overrides to force global ZDO existence...");
-HarmonyMethod prefix = new HarmonyMethod(AccessTools.Method(typeof(ZDOExistencePatch), "PrefixInActiveArea"));
-HarmonyMethod prefix2 = new HarmonyMethod(AccessTools.Method(typeof(ZDOExistencePatch), "PrefixOutsideActiveArea"));
-int num = 0;
+HarmonyMethod inActivePrefix = new HarmonyMethod(AccessTools.Method(typeof(ZDOExistencePatch), "PrefixInActiveArea"));
+HarmonyMethod outsidePrefix = new HarmonyMethod(AccessTools.Method(typeof(ZDOExistencePatch), "PrefixOutsideActiveArea"));
+int patched = 0;
 // DeclaredOnly keeps inherited overloads out, so only methods declared on ZNetScene are patched.
 MethodInfo[] methods = typeof(ZNetScene).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly);
 foreach (MethodInfo methodInfo in methods)
 {
 // True only for methods named InActiveArea or OutsideActiveArea that return bool.
-if ((!(methodInfo.Name != "InActiveArea") || !(methodInfo.Name != "OutsideActiveArea")) && !(methodInfo.ReturnType != typeof(bool)))
+if ((methodInfo.Name == "InActiveArea" || methodInfo.Name == "OutsideActiveArea") && methodInfo.ReturnType == typeof(bool))
 {
-_harmony.Patch(methodInfo, (methodInfo.Name == "InActiveArea") ? prefix : prefix2);
-num++;
+_harmony.Patch(methodInfo, (methodInfo.Name == "InActiveArea") ? inActivePrefix : outsidePrefix);
+patched++;
 }
 }
 // Throwing here routes the no-match case into the same log and continue path as a patch failure.
-if (num == 0)
+if (patched == 0)
 throw new Exception("No ZNetScene.InActiveArea / OutsideActiveArea overloads found.");
-WeldevexLogger.Info($"[Eye] <color=#00FF00>ZNetScene Area Overrides applied to {num} overloads. Every ZDO in the world will be instantiated this session.</color>");
+WeldevexLogger.Info($"[Eye] <color=#00FF00>ZNetScene Area Overrides applied to {patched} overloads. Every ZDO in the world will be instantiated this session.</color>");
 }
 catch (Exception ex)
 {
@@ -123,12 +123,12 @@ try
 if (_harmony != null)
 {
 _harmony.UnpatchSelf();
-_log.LogInfo((object)"[Eye] Harmony patches unpatched on destroy.");
+_log.LogInfo("[Eye] Harmony patches unpatched on destroy.");
 }
 }
 catch (Exception ex)
 {
-_log.LogError((object)$"[Eye] Failed during OnDestroy: {ex}");
+_log.LogError($"[Eye] Failed during OnDestroy: {ex}");
 }
 }
 }

@@ -130,10 +130,10 @@ namespace LorbeLia.Core
                     Say($"Baseline directory not found: {options.BaselineDir}. Huginn will fall back to config / most recent dump.");
                 }
 
-                string customPath = DumpManager.DefaultDumpRoot();
+                string dumpRoot = DumpManager.DefaultDumpRoot();
 
-                Say($"Dump started -> {customPath}");
-                DumpManager.Start(customPath, options);
+                Say($"Dump started -> {dumpRoot}");
+                DumpManager.Start(dumpRoot, options);
             }
             catch (Exception ex)
             {
