@@ -126,7 +126,7 @@ namespace LorbeLia.Core.Commands
             {
                 WeldevexLogger.Info("[Eye.Deep] Streaming Dump started in " + dumpRoot);
 
-                // --- [PHASE 0] Write the version-gate manifest FIRST, before any game data. ---
+                // --- Write the version-gate manifest FIRST, before any game data. ---
                 // Resolving the baseline up front lets the manifest record it; the comparison itself
                 // still runs at the end.
                 _currentPhase = "Manifest";
@@ -146,7 +146,7 @@ namespace LorbeLia.Core.Commands
                     // the finally block skips the rewrite.
                     manifest = ProvenanceWriter.Build(options, baselineDir);
                     ProvenanceWriter.Write(dumpRoot, manifest);
-                    WeldevexLogger.Info($"[Eye.Deep] Wrote {"Manifest.json"} ({manifest["Game"]?["VersionString"]}, build {manifest["Game"]?["SteamBuildId"]})");
+                    WeldevexLogger.Info($"[Eye.Deep] Wrote {ProvenanceWriter.FileName} ({manifest["Game"]?["VersionString"]}, build {manifest["Game"]?["SteamBuildId"]})");
                 }
                 catch (Exception ex)
                 {
@@ -322,7 +322,7 @@ namespace LorbeLia.Core.Commands
                     }
                 }
 
-                // --- [HUGINN'S REPORT - STEP 2: ANALYZE + RENDER] ---
+                // --- [HUGINN'S REPORT: ANALYZE + RENDER] ---
                 if (options.RunHuginnsReport && !_cancelRequested)
                 {
                     _currentPhase = "Huginn's Report (Diffing)";

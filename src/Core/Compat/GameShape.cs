@@ -170,22 +170,22 @@ internal static class GameShape
         // Resolution runs once. Any value >= 0, including 3 for nothing found, is cached, so a
         // build with no data API is not probed again on every read.
         if (_dataStrategy >= 0) return;
-        var ex = typeof(ZDOExtraData);
+        var extraDataType = typeof(ZDOExtraData);
         // Resolved before any early return, so connection and creation time are available
         // whichever strategy wins.
-        _getConnection = Method(ex, "GetConnection", 1);
-        _getTimeCreated = Method(ex, "GetTimeCreated", 1);
+        _getConnection = Method(extraDataType, "GetConnection", 1);
+        _getTimeCreated = Method(extraDataType, "GetTimeCreated", 1);
         // GetData(ZDOID, out ...) with 9 parameters: everything in 1 call.
-        _getData = ex.GetMethods(All).FirstOrDefault(m => m.Name == "GetData" && m.GetParameters().Length == 9
+        _getData = extraDataType.GetMethods(All).FirstOrDefault(m => m.Name == "GetData" && m.GetParameters().Length == 9
                                                           && m.GetParameters()[0].ParameterType == typeof(ZDOID));
         if (_getData != null) { _dataStrategy = 0; return; }
         // _listGetters stays null under strategy 0, and _dictFields stays null under 0 and 1; Data
         // indexes each only in its own case.
-        _listGetters = ListGetters.Select(n => Method(ex, n, 1)).ToArray();
+        _listGetters = ListGetters.Select(n => Method(extraDataType, n, 1)).ToArray();
         // All seven getters must resolve. A partial set falls through to the dictionaries rather
         // than mixing two strategies in one read.
         if (_listGetters.All(m => m != null)) { _dataStrategy = 1; return; }
-        _dictFields = DictFields.Select(n => Field(ex, n)).ToArray();
+        _dictFields = DictFields.Select(n => Field(extraDataType, n)).ToArray();
         // Must be static too, because FromDict reads the field with a null instance.
         if (_dictFields.All(f => f != null && f.IsStatic)) { _dataStrategy = 2; return; }
         _dataStrategy = 3;
@@ -293,7 +293,7 @@ internal static class GameShape
         Check(into, "ZDOExtraData.GetConnection(ZDOID)", () => Method(typeof(ZDOExtraData), "GetConnection", 1), null);
         Check(into, "ZDOExtraData.GetTimeCreated(ZDOID)", () => Method(typeof(ZDOExtraData), "GetTimeCreated", 1), null);
         Check(into, "ZDOMan.m_objectsByID", () => Field(typeof(ZDOMan), "m_objectsByID"), null);
-        Check(into, "ZDOVars", () => (object)typeof(ZDOVars), t => ((Type)t).GetFields(All).Count(f => f.FieldType == typeof(int)) + " int fields");
+        Check(into, "ZDOVars", () => typeof(ZDOVars), t => ((Type)t).GetFields(All).Count(f => f.FieldType == typeof(int)) + " int fields");
         Check(into, "ZNetScene.m_prefabs", () => Field(typeof(ZNetScene), "m_prefabs"), null);
         // If the first InActiveArea overload has no parameters, describe throws and Check records
         // plain "present" with no detail.
@@ -404,12 +404,12 @@ internal static class GameShape
     /// <summary>One-line human summary for the finding message.</summary>
     public static string ShapeSummary(JObject probe)
     {
-        var b = probe["BuildShape"] as JObject;
-        if (b == null) return "not probed";
+        var buildShape = probe["BuildShape"] as JObject;
+        if (buildShape == null) return "not probed";
         // A node that is absent, or has no Present flag, reads as "absent".
-        Func<string, string> present = n => (bool?)b[n]?["Present"] == true ? "present" : "absent";
-        return "sector API = " + (string)b["SectorApi"]
-            + "; ZDOMan.FindSectorObjects " + ((string)b["ZDOMan.FindSectorObjects"]?["Shape"] ?? "absent")
+        Func<string, string> present = n => (bool?)buildShape[n]?["Present"] == true ? "present" : "absent";
+        return "sector API = " + (string)buildShape["SectorApi"]
+            + "; ZDOMan.FindSectorObjects " + ((string)buildShape["ZDOMan.FindSectorObjects"]?["Shape"] ?? "absent")
             + "; ZoneSystem.m_activeArea " + present("ZoneSystem.m_activeArea")
             + "; ZNet.GetSyncedSimulationDistance() " + present("ZNet.GetSyncedSimulationDistance()")
             + "; ZoneSystem.SectorIndex " + present("ZoneSystem.SectorIndex");

@@ -24,7 +24,7 @@ namespace LorbeLia.Core.Dumpers
         {
             JObject m = new JObject();
             m["Type"] = "Manifest";
-            m["TheEyeVersion"] = "2.3.3";
+            m["TheEyeVersion"] = Plugin.PluginVersion;
             // The "o" format with invariant culture gives a round-trippable ISO 8601 UTC stamp
             // whatever the machine's locale.
             m["DumpTimeUtc"] = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
@@ -191,7 +191,7 @@ namespace LorbeLia.Core.Dumpers
         {
             JObject j = new JObject();
             try { j["Version"] = typeof(BepInEx.Paths).Assembly.GetName().Version.ToString(); } catch { }
-            JArray p = new JArray();
+            JArray plugins = new JArray();
             try
             {
                 // An ordinal sort by GUID keeps the plugin order stable across runs.
@@ -206,12 +206,12 @@ namespace LorbeLia.Core.Dumpers
                         e["File"] = Path.GetFileName(kv.Value.Location ?? "");
                     }
                     catch { }
-                    p.Add(e);
+                    plugins.Add(e);
                 }
             }
             catch { }
-            j["Plugins"] = p;
-            j["PluginCount"] = p.Count;
+            j["Plugins"] = plugins;
+            j["PluginCount"] = plugins.Count;
             return j;
         }
 
