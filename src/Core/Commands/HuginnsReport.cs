@@ -140,12 +140,12 @@ namespace LorbeLia.Core.Commands
             string reportPath = Path.Combine(newRoot, ReportBaseName + (mlFormat ? ".jsonl" : ".json"));
 
             var files = new JObject();
-            JObject coll = new JObject();
-            coll["Type"] = "HuginnSummary";
-            coll["TheEyeVersion"] = "2.3.3";
-            coll["Baseline"] = oldRoot;
-            coll["Current"] = newRoot;
-            coll["GeneratedUtc"] = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
+            JObject summary = new JObject();
+            summary["Type"] = "HuginnSummary";
+            summary["TheEyeVersion"] = Plugin.PluginVersion;
+            summary["Baseline"] = oldRoot;
+            summary["Current"] = newRoot;
+            summary["GeneratedUtc"] = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
             long totalAdded = 0, totalRemoved = 0, totalChanged = 0;
             // 200 deltas per record when the config entry is absent.
             int maxDeltas = WeldevexConfig.HuginnMaxDeltasPerRecord?.Value ?? 200;
@@ -200,19 +200,19 @@ namespace LorbeLia.Core.Commands
                         foreach (string n in schRemoved.Select(x => (string)x)) oldM.Remove(n); // current stopped writing it
 
                         // No cap for the manifest: int.MaxValue is never exceeded.
-                        var dm = Deltas(oldM, newM, int.MaxValue);
+                        var manifestDeltas = Deltas(oldM, newM, int.MaxValue);
                         // A 1/0 flag, not a count. The manifest adds at most one to TotalChanged.
-                        sections["Changed"] = dm.Count > 0 ? 1 : 0;
+                        sections["Changed"] = manifestDeltas.Count > 0 ? 1 : 0;
                         if (schAdded.Count > 0) sections["SchemaAdded"] = schAdded;
                         if (schRemoved.Count > 0) sections["SchemaRemoved"] = schRemoved;
                         files["Manifest.json"] = sections;
-                        if (dm.Count > 0)
+                        if (manifestDeltas.Count > 0)
                         {
                             var mRec = new JObject();
                             mRec["File"] = "Manifest.json";
                             mRec["Change"] = "CHANGED";
                             mRec["Key"] = "Manifest";
-                            mRec["Deltas"] = dm;
+                            mRec["Deltas"] = manifestDeltas;
                             write(mRec);
                             totalChanged++;
                         }
@@ -314,8 +314,7 @@ namespace LorbeLia.Core.Commands
                             chRec["Key"] = key;
                             if (lower == "api_dump.json")
                             {
-                                JArray members = ApiMembers(key, oldRec, rec, memberCounts, collected);
-                                chRec["Members"] = members;
+                                chRec["Members"] = ApiMembers(key, oldRec, rec, memberCounts, collected);
                             }
                             // Capped at maxDeltas per record, with a "<truncated>" marker after
                             // the last one.
@@ -379,12 +378,12 @@ namespace LorbeLia.Core.Commands
                         }
                         else if (lower == "registry_dump.json")
                         {
-                            List<string> zg;
+                            List<string> removedList;
                             // Same cap as the RPC count: each of these totals is at most 4000.
-                            if (collected.Lists.TryGetValue("registry_dump.json|REMOVED|ZDOVars", out zg))
-                                bump("ZdoVarsRemoved", zg.Count);
-                            if (collected.Lists.TryGetValue("registry_dump.json|REMOVED|ConsoleCommands", out zg))
-                                bump("ConsoleCommandsRemoved", zg.Count);
+                            if (collected.Lists.TryGetValue("registry_dump.json|REMOVED|ZDOVars", out removedList))
+                                bump("ZdoVarsRemoved", removedList.Count);
+                            if (collected.Lists.TryGetValue("registry_dump.json|REMOVED|ConsoleCommands", out removedList))
+                                bump("ConsoleCommandsRemoved", removedList.Count);
                         }
 
                         WeldevexLogger.Info($"[Huginn] {name}: +{added} -{removed} ~{changed} ={unchanged}" +
@@ -420,16 +419,16 @@ namespace LorbeLia.Core.Commands
             // The plugin impact summary is rolled in so a gate can fail on it.
             try
             {
-                string mi = Path.Combine(newRoot, "ModImpact_Dump.json");
-                if (File.Exists(mi))
+                string modImpactPath = Path.Combine(newRoot, "ModImpact_Dump.json");
+                if (File.Exists(modImpactPath))
                 {
                     // Only the current dump's impact summary is read, and the first summary record
                     // wins. Any failure here leaves ModImpact out of the summary.
-                    foreach (JObject rec in ReadRecords(mi))
+                    foreach (JObject rec in ReadRecords(modImpactPath))
                     {
                         if ((string)rec["Type"] == "Index" && (string)rec["Kind"] == "ModImpactSummary")
                         {
-                            coll["ModImpact"] = rec;
+                            summary["ModImpact"] = rec;
                             // A missing Broken field counts as 0.
                             bump("PluginsBroken", (long?)rec["Broken"] ?? 0);
                             break;
@@ -438,14 +437,14 @@ namespace LorbeLia.Core.Commands
                 }
             }
             catch { }
-            coll["Files"] = files;
-            coll["TotalAdded"] = totalAdded;
-            coll["TotalRemoved"] = totalRemoved;
-            coll["TotalChanged"] = totalChanged;
+            summary["Files"] = files;
+            summary["TotalAdded"] = totalAdded;
+            summary["TotalRemoved"] = totalRemoved;
+            summary["TotalChanged"] = totalChanged;
             var br = new JObject();
             foreach (var kv in breaking.OrderBy(x => x.Key, StringComparer.Ordinal)) br[kv.Key] = kv.Value;
-            coll["Breaking"] = br;
-            coll["Report"] = reportPath;
+            summary["Breaking"] = br;
+            summary["Report"] = reportPath;
 
             // Summary and Markdown are written last, after the report, so that a killed diff
             // never leaves a half-written summary that looks finished.
@@ -458,10 +457,10 @@ namespace LorbeLia.Core.Commands
                 try
                 {
                     string mdPath = Path.Combine(newRoot, MarkdownFileName);
-                    HuginnMarkdown.Write(mdPath, coll, collected, newRoot);
+                    HuginnMarkdown.Write(mdPath, summary, collected, newRoot);
                     // Stored in the summary before the summary is written, so it appears there
                     // only when the Markdown actually succeeded.
-                    coll["Markdown"] = mdPath;
+                    summary["Markdown"] = mdPath;
                     LastMarkdownPath = mdPath;
                 }
                 catch (Exception e)
@@ -470,8 +469,8 @@ namespace LorbeLia.Core.Commands
                 }
             }
 
-            File.WriteAllText(LastSummaryPath, coll.ToString(Formatting.Indented), new UTF8Encoding(false));
-            return coll;
+            File.WriteAllText(LastSummaryPath, summary.ToString(Formatting.Indented), new UTF8Encoding(false));
+            return summary;
         }
 
         // Records worth naming in the summary. Never the whole diff (that is the report file).
@@ -651,10 +650,10 @@ namespace LorbeLia.Core.Commands
                 if (isMethod)
                     foreach (string k in removed.ToList())
                     {
-                        string kk = Loose(k), os = Loose((string)o[k]);
+                        string looseKey = Loose(k), looseSig = Loose((string)o[k]);
                         // The first loosely equal candidate wins. This pass needs both the key and
                         // the signature to match once loosened.
-                        string match = added.FirstOrDefault(a => Loose(a) == kk && Loose((string)n[a]) == os);
+                        string match = added.FirstOrDefault(a => Loose(a) == looseKey && Loose((string)n[a]) == looseSig);
                         if (match != null)
                         {
                             note(section, k, "TypeOnlyRipple", (string)o[k], (string)n[match], match);
@@ -688,14 +687,14 @@ namespace LorbeLia.Core.Commands
                     {
                         string kname = BaseName(k);
                         int arity = ParamCount(k);
-                        var match = added.Where(a => BaseName(a) == kname && ParamCount(a) == arity).ToList();
+                        var candidates = added.Where(a => BaseName(a) == kname && ParamCount(a) == arity).ToList();
                         // With two or more same-name, same-arity candidates nothing is paired, and
                         // both sides fall through to Removed and Added.
-                        if (match.Count == 1)
+                        if (candidates.Count == 1)
                         {
-                            note(section, k, "SignatureChanged", (string)o[k], (string)n[match[0]], match[0]);
-                            removed.Remove(k); added.Remove(match[0]);
-                            paired.Add(k); paired.Add(match[0]);
+                            note(section, k, "SignatureChanged", (string)o[k], (string)n[candidates[0]], candidates[0]);
+                            removed.Remove(k); added.Remove(candidates[0]);
+                            paired.Add(k); paired.Add(candidates[0]);
                         }
                     }
 
