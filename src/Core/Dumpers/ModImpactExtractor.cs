@@ -97,9 +97,9 @@ namespace LorbeLia.Core.Dumpers
             // Entries are split on ';', and then each is trimmed and stripped of quotes. ` "a" ;
             // b;;` gives the roots "a" and "b".
             string[] roots = EffectiveScanDirs().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string root0 in roots)
+            foreach (string entry in roots)
             {
-                string root = root0.Trim().Trim('"');
+                string root = entry.Trim().Trim('"');
                 if (root.Length == 0) continue;
                 if (!Directory.Exists(root)) { WeldevexLogger.Warn("[Eye.ModImpact] scan dir not found: " + root); continue; }
                 string[] files;
@@ -145,14 +145,14 @@ namespace LorbeLia.Core.Dumpers
 
         private JObject Scan(Target t, IAssemblyResolver resolver, string axis)
         {
-            JObject obj = new JObject();
-            obj["Type"] = "ModImpact";
-            obj["Plugin"] = t.Guid;
-            obj["Name"] = t.Name;
-            obj["Version"] = t.Version;
-            obj["File"] = Path.GetFileName(t.Path);
-            obj["Path"] = t.Path;
-            obj["Loaded"] = t.Loaded;
+            JObject rec = new JObject();
+            rec["Type"] = "ModImpact";
+            rec["Plugin"] = t.Guid;
+            rec["Name"] = t.Name;
+            rec["Version"] = t.Version;
+            rec["File"] = Path.GetFileName(t.Path);
+            rec["Path"] = t.Path;
+            rec["Loaded"] = t.Loaded;
 
             ReaderParameters rp = new ReaderParameters();
             rp.AssemblyResolver = resolver;
@@ -179,9 +179,9 @@ namespace LorbeLia.Core.Dumpers
                             // If the first argument is not a string, the file fingerprint is kept
                             // under the prefix, as in "static:file:Foo.dll". Only top-level types
                             // are searched, and the first match wins.
-                            obj["Plugin"] = "static:" + ((attr.ConstructorArguments[0].Value as string) ?? t.Guid);
-                            obj["Name"] = attr.ConstructorArguments[1].Value as string;
-                            obj["Version"] = attr.ConstructorArguments[2].Value as string;
+                            rec["Plugin"] = "static:" + ((attr.ConstructorArguments[0].Value as string) ?? t.Guid);
+                            rec["Name"] = attr.ConstructorArguments[1].Value as string;
+                            rec["Version"] = attr.ConstructorArguments[2].Value as string;
                             break;
                         }
                     }
@@ -191,7 +191,7 @@ namespace LorbeLia.Core.Dumpers
                 // Referenced assemblies, so a reader can see the shape of the mod at a glance.
                 JArray assemblyRefs = new JArray(
                     mod.AssemblyReferences.Select(a => a.Name).OrderBy(s => s, StringComparer.Ordinal));
-                obj["References"] = assemblyRefs;
+                rec["References"] = assemblyRefs;
 
                 // Every game member the mod names.
                 List<MemberRef> gameRefs = new List<MemberRef>();
@@ -228,8 +228,8 @@ namespace LorbeLia.Core.Dumpers
                     gameRefs.Add(new MemberRef { Kind = "Type", Ref = tr.FullName, Assembly = scope, Why = why, Type = tr });
                 }
 
-                obj["GameRefs"] = names;
-                obj["Resolved"] = resolved;
+                rec["GameRefs"] = names;
+                rec["Resolved"] = resolved;
 
                 // Who uses each unresolved reference, so the report can say where.
                 if (gameRefs.Count > 0)
@@ -299,23 +299,23 @@ namespace LorbeLia.Core.Dumpers
                     unresolved.Add(r);
                 }
 
-                obj["Unresolved"] = unresolved;
-                obj["Bridged"] = bridged;
-                if (axisOnly.Count > 0) obj["AxisOnly"] = axisOnly;
+                rec["Unresolved"] = unresolved;
+                rec["Bridged"] = bridged;
+                if (axisOnly.Count > 0) rec["AxisOnly"] = axisOnly;
 
-                obj["PatchTargets"] = PatchTargets(mod);
+                rec["PatchTargets"] = PatchTargets(mod);
 
                 // "broken" is only claimed for a reference the game can no longer satisfy or a patch
                 // target that is gone. A client-only reference on a dedicated server is not a break.
-                int patchProblems = obj["PatchTargets"]["Problems"] != null
-                    ? ((JArray)obj["PatchTargets"]["Problems"]).Count : 0;
+                int patchProblems = rec["PatchTargets"]["Problems"] != null
+                    ? ((JArray)rec["PatchTargets"]["Problems"]).Count : 0;
                 // Precedence is broken, then bridged, then ok. Axis-only references and unchecked
                 // patch specs never change the status.
-                obj["Status"] = unresolved.Count > 0 || patchProblems > 0 ? "broken"
+                rec["Status"] = unresolved.Count > 0 || patchProblems > 0 ? "broken"
                     : bridged.Count > 0 ? "bridged"
                     : "ok";
             }
-            return obj;
+            return rec;
         }
 
         // ---------------------------------------------------------------------
@@ -403,7 +403,7 @@ namespace LorbeLia.Core.Dumpers
                     // The type is everything before the first space.
                     string fname = u.Ref.Substring(u.Ref.LastIndexOf("::", StringComparison.Ordinal) + 2);
                     string ftype = u.Ref.Substring(0, u.Ref.IndexOf(' '));
-                    FieldInfo f = t.GetField(fname, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+                    FieldInfo f = t.GetField(fname, All);
                     if (f != null && SameType(ApiExtractor.TypeName(f.FieldType), ftype)) hit = f;
                 }
                 else
@@ -424,8 +424,8 @@ namespace LorbeLia.Core.Dumpers
 
                     // Constructors are searched too, because a ".ctor" reference is a
                     // MethodReference. Their return type is never compared.
-                    foreach (MethodBase m in t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
-                        .Cast<MethodBase>().Concat(t.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
+                    foreach (MethodBase m in t.GetMethods(All)
+                        .Cast<MethodBase>().Concat(t.GetConstructors(All))
                         .Where(m => m.Name == mname))
                     {
                         ParameterInfo[] pl = m.GetParameters();
@@ -817,20 +817,20 @@ namespace LorbeLia.Core.Dumpers
             {
                 if (minifiedJsonl)
                 {
-                    writer.WriteLine(obj.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                    writer.WriteLine(obj.ToString(Formatting.None));
                 }
                 else
                 {
                     // Indented output is a sequence of objects joined by ",\n" with no enclosing
                     // brackets; the zip form writes one minified object per line.
                     if (!isFirst) writer.Write(",\n");
-                    writer.Write(obj.ToString(Formatting.Indented, Array.Empty<JsonConverter>()));
+                    writer.Write(obj.ToString(Formatting.Indented));
                     isFirst = false;
                 }
                 written++;
             };
 
-            List<Target> targets = this.CollectTargets();
+            List<Target> targets = CollectTargets();
 
             // One resolver serves every target, so an assembly it has resolved is reused for the
             // next scan. It must be set up before the first Scan.
@@ -869,26 +869,26 @@ namespace LorbeLia.Core.Dumpers
                 // Progress is reported before plug-in i is scanned, so the 4th of 4 shows 75%.
                 DumpManager._progress = ((float)i / Math.Max(1, targets.Count)) * 100.0f;
 
-                JObject obj;
+                JObject rec;
                 // Any failure in Scan becomes an "unreadable" record. That record has no Bridged
                 // or Unresolved arrays, so it adds 0 to the reference totals.
-                try { obj = this.Scan(t, resolver, axis); }
+                try { rec = Scan(t, resolver, axis); }
                 catch (Exception ex)
                 {
-                    obj = new JObject();
-                    obj["Type"] = "ModImpact";
-                    obj["Plugin"] = t.Guid;
-                    obj["Name"] = t.Name;
-                    obj["File"] = Path.GetFileName(t.Path);
-                    obj["Status"] = "unreadable";
-                    obj["Error"] = ex.GetType().Name + ": " + ex.Message;
+                    rec = new JObject();
+                    rec["Type"] = "ModImpact";
+                    rec["Plugin"] = t.Guid;
+                    rec["Name"] = t.Name;
+                    rec["File"] = Path.GetFileName(t.Path);
+                    rec["Status"] = "unreadable";
+                    rec["Error"] = ex.GetType().Name + ": " + ex.Message;
                 }
 
-                string status = (string)obj["Status"];
+                string status = (string)rec["Status"];
                 try
                 {
-                    bridgedRefs += ((JArray)obj["Bridged"])?.Count ?? 0;
-                    unresolvedRefs += ((JArray)obj["Unresolved"])?.Count ?? 0;
+                    bridgedRefs += ((JArray)rec["Bridged"])?.Count ?? 0;
+                    unresolvedRefs += ((JArray)rec["Unresolved"])?.Count ?? 0;
                 }
                 catch { }
                 // Any other status, including "unreadable", is counted as unreadable.
@@ -897,7 +897,7 @@ namespace LorbeLia.Core.Dumpers
                 else if (status == "ok") okPlugins++;
                 else unreadable++;
 
-                emit(obj);
+                emit(rec);
                 // This yields once per plug-in, so the caller can spread the scan over several
                 // resumes.
                 yield return null;
