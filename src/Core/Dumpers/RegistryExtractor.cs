@@ -39,17 +39,17 @@ namespace LorbeLia.Core.Dumpers
             // lists. Key collision -> suffix #2.. in emission order.
             var seen = new Dictionary<string, int>(StringComparer.Ordinal);
 
-            Action<JObject> emit = delegate (JObject obj)
+            Action<JObject> emit = delegate (JObject rec)
             {
                 // Duplicates are counted per _Source plus _Key, so equal keys under different
                 // sources never clash. The first occurrence keeps its key; later ones become e.g.
                 // "Meadows/Boar#2", "Meadows/Boar#3".
-                string compound = (string)obj["_Source"] + "/" + (string)obj["_Key"];
+                string compound = (string)rec["_Source"] + "/" + (string)rec["_Key"];
                 int n;
                 if (seen.TryGetValue(compound, out n))
                 {
                     seen[compound] = n + 1;
-                    obj["_Key"] = (string)obj["_Key"] + "#" + (n + 1);
+                    rec["_Key"] = (string)rec["_Key"] + "#" + (n + 1);
                 }
                 else
                 {
@@ -59,14 +59,14 @@ namespace LorbeLia.Core.Dumpers
                 if (minifiedJsonl)
                 {
                     // One minified object per line, so no separators are needed.
-                    writer.WriteLine(obj.ToString(Formatting.None));
+                    writer.WriteLine(rec.ToString(Formatting.None));
                 }
                 else
                 {
                     // Indented mode writes only the ",\n" separator between records, and none
                     // before the first.
                     if (!isFirst) writer.Write(",\n");
-                    writer.Write(obj.ToString(Formatting.Indented));
+                    writer.Write(rec.ToString(Formatting.Indented));
                     isFirst = false;
                 }
                 // Counts every emitted record, suffixed duplicates included.
@@ -273,12 +273,12 @@ namespace LorbeLia.Core.Dumpers
             }
             if (env.m_biomes != null)
             {
-                foreach (BiomeEnvSetup b in env.m_biomes.Where(x => x != null)
+                foreach (BiomeEnvSetup biomeEnv in env.m_biomes.Where(x => x != null)
                     .OrderBy(x => x.m_biome.ToString(), StringComparer.Ordinal)
                     .ThenBy(x => x.m_name, StringComparer.Ordinal))
                 {
-                    JObject rec = Rec("BiomeEnvironments", b.m_biome.ToString() + "/" + b.m_name);
-                    ValueExtractor.Walker.Walk(b, "", rec);
+                    JObject rec = Rec("BiomeEnvironments", biomeEnv.m_biome.ToString() + "/" + biomeEnv.m_name);
+                    ValueExtractor.Walker.Walk(biomeEnv, "", rec);
                     emit(rec);
                     if (++n % 20 == 0) yield return null;
                 }
@@ -311,9 +311,9 @@ namespace LorbeLia.Core.Dumpers
             foreach (GameObject item in odb.m_items)
             {
                 if (item == null) continue;
-                ItemDrop id = item.GetComponent<ItemDrop>();
-                PieceTable pt = id != null && id.m_itemData != null && id.m_itemData.m_shared != null
-                    ? id.m_itemData.m_shared.m_buildPieces : null;
+                ItemDrop drop = item.GetComponent<ItemDrop>();
+                PieceTable pt = drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null
+                    ? drop.m_itemData.m_shared.m_buildPieces : null;
                 if (pt == null) continue;
                 List<string> users;
                 if (!usage.TryGetValue(pt, out users)) { users = new List<string>(); usage[pt] = users; }

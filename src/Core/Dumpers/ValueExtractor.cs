@@ -36,20 +36,20 @@ namespace LorbeLia.Core.Dumpers
             // pass has no cap.
             long written = 0;
 
-            void WriteEntry(JObject obj)
+            void WriteEntry(JObject entry)
             {
                 if (minifiedJsonl)
                 {
-                    writer.WriteLine(obj.ToString(Formatting.None));
+                    writer.WriteLine(entry.ToString(Formatting.None));
                     return;
                 }
                 // In indented mode, entries are separated by commas and no bracket is written
                 // here. In minified mode each entry is one line with no separator. isFirst is
                 // shared by all sections, so the separator also falls between sections.
                 if (!isFirst) writer.Write(",\n");
-                string text = obj.ToString(Formatting.Indented);
-                writer.Write(text);
-                written += text.Length + 2;
+                string json = entry.ToString(Formatting.Indented);
+                writer.Write(json);
+                written += json.Length + 2;
                 isFirst = false;
             }
 
@@ -72,7 +72,7 @@ namespace LorbeLia.Core.Dumpers
                             if (drop != null)
                             {
                                 var entry = new JObject();
-                                entry["_Key"] = ((UnityEngine.Object)itemGo).name;
+                                entry["_Key"] = itemGo.name;
                                 entry["_Source"] = "Items";
                                 // The concrete component list, because an item can carry several
                                 // and knowing which are present is very useful.
@@ -111,9 +111,9 @@ namespace LorbeLia.Core.Dumpers
                             var entry = new JObject();
                             // An item recipe is keyed by the item prefab's name. A recipe with no
                             // live item falls back to the recipe asset's own name.
-                            entry["_Key"] = recipe.m_item != null && ((UnityEngine.Component)recipe.m_item).gameObject != null
-                                ? ((UnityEngine.Component)recipe.m_item).gameObject.name
-                                : ((UnityEngine.Object)recipe).name;
+                            entry["_Key"] = recipe.m_item != null && recipe.m_item.gameObject != null
+                                ? recipe.m_item.gameObject.name
+                                : recipe.name;
                             entry["_Source"] = "Recipes";
                             Walker.Walk(recipe, "", entry); // recursive walk
                             WriteEntry(entry);
@@ -132,7 +132,7 @@ namespace LorbeLia.Core.Dumpers
                         if (se != null)
                         {
                             var entry = new JObject();
-                            entry["_Key"] = ((UnityEngine.Object)se).name;
+                            entry["_Key"] = se.name;
                             entry["_Source"] = "StatusEffects";
                             // The key is the prefab name, not the display name - include the
                             // localized name so the dump is searchable by it.
@@ -163,7 +163,7 @@ namespace LorbeLia.Core.Dumpers
                     if (prefab != null)
                     {
                         var entry = new JObject();
-                        entry["_Key"] = ((UnityEngine.Object)prefab).name;
+                        entry["_Key"] = prefab.name;
                         entry["_Source"] = "Prefabs";
 
                         // The component list tells you a lot about what an object IS, and the

@@ -52,7 +52,7 @@ public class ZdoExtractor : IDataExtractor
         if (_hashNames != null) return _hashNames;
 
         Dictionary<int, string> map = new Dictionary<int, string>();
-        int varNames;
+        int varNameCount;
         int literalCount = 0;
         try
         {
@@ -72,7 +72,7 @@ public class ZdoExtractor : IDataExtractor
             WeldevexLogger.Warn("[Eye.ZDO] ZDOVars reverse map failed: " + e.GetType().Name);
         }
         // Only ZDOVars entries are in the map at this point, so this counts them alone.
-        varNames = map.Count;
+        varNameCount = map.Count;
 
         try
         {
@@ -134,7 +134,7 @@ public class ZdoExtractor : IDataExtractor
             WeldevexLogger.Warn("[Eye.ZDO] literal hash map failed: " + e.GetType().Name);
         }
 
-        WeldevexLogger.Info($"[Eye.ZDO] key map: {varNames} ZDOVars names + {literalCount} string literals -> {map.Count} hashes.");
+        WeldevexLogger.Info($"[Eye.ZDO] key map: {varNameCount} ZDOVars names + {literalCount} string literals -> {map.Count} hashes.");
         _hashNames = map;
         return map;
     }
@@ -342,7 +342,7 @@ public class ZdoExtractor : IDataExtractor
         JObject floats = new JObject();
         // Each section is ordered by printed name using ordinal comparison. "#" names sort ahead
         // of names that start with a letter or digit.
-        foreach (KeyValuePair<int, float> pair in System.Linq.Enumerable.OrderBy(d.Floats, k => KeyName(k.Key), StringComparer.Ordinal))
+        foreach (KeyValuePair<int, float> pair in d.Floats.OrderBy(k => KeyName(k.Key), StringComparer.Ordinal))
         {
             floats[KeyName(pair.Key)] = F(pair.Value);
         }
@@ -350,35 +350,35 @@ public class ZdoExtractor : IDataExtractor
         if (floats.Count > 0) node["Floats"] = floats;
 
         JObject ints = new JObject();
-        foreach (KeyValuePair<int, int> pair in System.Linq.Enumerable.OrderBy(d.Ints, k => KeyName(k.Key), StringComparer.Ordinal))
+        foreach (KeyValuePair<int, int> pair in d.Ints.OrderBy(k => KeyName(k.Key), StringComparer.Ordinal))
         {
             ints[KeyName(pair.Key)] = pair.Value;
         }
         if (ints.Count > 0) node["Ints"] = ints;
 
         JObject longs = new JObject();
-        foreach (KeyValuePair<int, long> pair in System.Linq.Enumerable.OrderBy(d.Longs, k => KeyName(k.Key), StringComparer.Ordinal))
+        foreach (KeyValuePair<int, long> pair in d.Longs.OrderBy(k => KeyName(k.Key), StringComparer.Ordinal))
         {
             longs[KeyName(pair.Key)] = pair.Value;
         }
         if (longs.Count > 0) node["Longs"] = longs;
 
         JObject strings = new JObject();
-        foreach (KeyValuePair<int, string> pair in System.Linq.Enumerable.OrderBy(d.Strings, k => KeyName(k.Key), StringComparer.Ordinal))
+        foreach (KeyValuePair<int, string> pair in d.Strings.OrderBy(k => KeyName(k.Key), StringComparer.Ordinal))
         {
             strings[KeyName(pair.Key)] = pair.Value;
         }
         if (strings.Count > 0) node["Strings"] = strings;
 
         JObject vectors = new JObject();
-        foreach (KeyValuePair<int, Vector3> pair in System.Linq.Enumerable.OrderBy(d.Vec3s, k => KeyName(k.Key), StringComparer.Ordinal))
+        foreach (KeyValuePair<int, Vector3> pair in d.Vec3s.OrderBy(k => KeyName(k.Key), StringComparer.Ordinal))
         {
             vectors[KeyName(pair.Key)] = V(pair.Value);
         }
         if (vectors.Count > 0) node["Vec3s"] = vectors;
 
         JObject quats = new JObject();
-        foreach (KeyValuePair<int, Quaternion> pair in System.Linq.Enumerable.OrderBy(d.Quats, k => KeyName(k.Key), StringComparer.Ordinal))
+        foreach (KeyValuePair<int, Quaternion> pair in d.Quats.OrderBy(k => KeyName(k.Key), StringComparer.Ordinal))
         {
             quats[KeyName(pair.Key)] = Q(pair.Value);
         }
@@ -386,7 +386,7 @@ public class ZdoExtractor : IDataExtractor
 
         // byte arrays are not decoded; only their length is recorded.
         JObject blobs = new JObject();
-        foreach (KeyValuePair<int, byte[]> pair in System.Linq.Enumerable.OrderBy(d.ByteArrays, k => KeyName(k.Key), StringComparer.Ordinal))
+        foreach (KeyValuePair<int, byte[]> pair in d.ByteArrays.OrderBy(k => KeyName(k.Key), StringComparer.Ordinal))
         {
             // A null array prints as "<0 bytes>", the same as an empty one.
             blobs[KeyName(pair.Key)] = "<" + (pair.Value != null ? pair.Value.Length : 0) + " bytes>";
