@@ -65,28 +65,27 @@ if (IsForbidden(type))
 return;
 // A destroyed Unity object compares equal to null through Unity's operator, so it is skipped
 // before being reported.
-if ((object)(obj as UnityEngine.Object) != null)
+if (obj is UnityEngine.Object)
     {
-if (((UnityEngine.Object)(obj as UnityEngine.Object)) == null || !_visited.Add(obj))
+if ((UnityEngine.Object)obj == null || !_visited.Add(obj))
  return;
     } else if (!_visited.Add(obj))
 return;
 onField(path, obj);
-foreach (FieldInfo item in SafeFields(type))
+foreach (FieldInfo field in SafeFields(type))
 {
 // Only the field read is guarded: what the callback throws for a nested object reaches the caller.
 object value = null;
 try
  {
-value = item.GetValue(obj);
+value = field.GetValue(obj);
  }
 catch
  {
 }
 if (value != null)
 {
-string path2 = path + "." + item.Name;
-WalkInternal(value, path2, depth + 1, onField);
+WalkInternal(value, path + "." + field.Name, depth + 1, onField);
 }
 }
 IEnumerable enumerable = obj as IEnumerable;
@@ -94,13 +93,13 @@ IEnumerable enumerable = obj as IEnumerable;
 if (enumerable == null || obj is string)
 return;
 // Only non-null items advance the index, so in [a, null, b] b is reported at [1].
-int num = 0;
-foreach (object item2 in enumerable)
+int index = 0;
+foreach (object element in enumerable)
 {
-if (item2 != null)
+if (element != null)
 {
-WalkInternal(item2, path + "[" + num + "]", depth + 1, onField);
-num++;
+WalkInternal(element, path + "[" + index + "]", depth + 1, onField);
+index++;
 }
 }
 }
@@ -109,11 +108,10 @@ private static bool IsForbidden(Type t)
 {
 // Prefixes are matched at the start of the full name, so entries without a namespace only hit
 // types whose full name begins with them.
-string text = t.FullName ?? t.Name;
-string[] forbiddenTypePrefixes = ForbiddenTypePrefixes;
-foreach (string value in forbiddenTypePrefixes)
+string name = t.FullName ?? t.Name;
+foreach (string prefix in ForbiddenTypePrefixes)
 {
-if (text.StartsWith(value, StringComparison.Ordinal))
+if (name.StartsWith(prefix, StringComparison.Ordinal))
 return true;
 }
 return false;
@@ -131,8 +129,7 @@ catch
 {
 yield break;
 }
-FieldInfo[] array = fields;
-foreach (FieldInfo fieldInfo in array)
+foreach (FieldInfo fieldInfo in fields)
 {
 if (!fieldInfo.IsStatic && !fieldInfo.FieldType.IsPointer && !IsForbidden(fieldInfo.FieldType))
 yield return fieldInfo;

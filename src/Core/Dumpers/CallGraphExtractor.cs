@@ -385,7 +385,7 @@ namespace LorbeLia.Core.Dumpers
             else if (m.IsAssembly) vis = "internal ";
             else if (m.IsPrivate) vis = "private ";
 
-            string statiC = m.IsStatic ? "static " : "";
+            string stat = m.IsStatic ? "static " : "";
             // VtableLayoutMask is the NewSlot bit: a virtual method that opens a new slot prints
             // as "virtual", one reusing an inherited slot prints as "override".
             string virt = m.IsVirtual ? (m.Attributes.HasFlag(MethodAttributes.VtableLayoutMask) ? "virtual " : "override ") : "";
@@ -399,7 +399,7 @@ namespace LorbeLia.Core.Dumpers
             }
 
             var parameters = m.GetParameters().Select(x => $"{x.ParameterType.FullName ?? x.ParameterType.Name} {x.Name}");
-            return $"{vis}{statiC}{virt}{abst}{ret} {m.Name}({string.Join(", ", parameters)})";
+            return $"{vis}{stat}{virt}{abst}{ret} {m.Name}({string.Join(", ", parameters)})";
         }
     }
 }

@@ -51,16 +51,16 @@ namespace LorbeLia.Core.Dumpers
                 foreach (char c in t) { h = (h ^ c) * 0x100000001b3UL; }
                 h = (h ^ 0x0A) * 0x100000001b3UL;   // separator: "ab"+"c" != "a"+"bc"
             }
-            int il;
+            int ilLength;
             // The IL length is appended so two bodies with equal hashes but different sizes still
             // differ. A body that throws here reports 0 instead of failing the whole fingerprint.
-            try { il = m.GetMethodBody().GetILAsByteArray().Length; } catch { il = 0; }
-            return h.ToString("x16") + ":" + il.ToString(CultureInfo.InvariantCulture);
+            try { ilLength = m.GetMethodBody().GetILAsByteArray().Length; } catch { ilLength = 0; }
+            return h.ToString("x16") + ":" + ilLength.ToString(CultureInfo.InvariantCulture);
         }
 
         // The string literals a method loads. Tokens() carries the same strings in its
         // stream; this pulls them out without building it.
-        public static void Literals(System.Reflection.MethodBase m, List<string> into)
+        public static void Literals(MethodBase m, List<string> into)
         {
             // An unreadable or empty body adds nothing, and `into` is left as it was.
             Tokens(m, into);
@@ -199,8 +199,8 @@ namespace LorbeLia.Core.Dumpers
                         i += 4;
                         try
                         {
-                            MethodBase t = mod.ResolveMethod(tkM, tArgs, mArgs);
-                            operand = t == null ? "?m" : MethodName(t);
+                            MethodBase callee = mod.ResolveMethod(tkM, tArgs, mArgs);
+                            operand = callee == null ? "?m" : MethodName(callee);
                         }
                         catch { operand = "?m"; }
                         break;
@@ -247,10 +247,10 @@ namespace LorbeLia.Core.Dumpers
                         int n = BitConverter.ToInt32(il, i);
                         i += 4;
                         // Each target is read only while it still fits in the body.
-                        var sb2 = new StringBuilder("->[");
+                        var targets = new StringBuilder("->[");
                         // A zero or negative count reads no targets.
-                        for (int k = 0; k < n && i + 4 <= il.Length; k++, i += 4) sb2.Append(BitConverter.ToInt32(il, i).ToString(CultureInfo.InvariantCulture)).Append(',');
-                        operand = sb2.Append(']').ToString();
+                        for (int k = 0; k < n && i + 4 <= il.Length; k++, i += 4) targets.Append(BitConverter.ToInt32(il, i).ToString(CultureInfo.InvariantCulture)).Append(',');
+                        operand = targets.Append(']').ToString();
                         break;
                     }
                     default:
@@ -292,19 +292,19 @@ namespace LorbeLia.Core.Dumpers
         /// arguments are included, so differently instantiated calls yield different tokens. A part
         /// that cannot be read becomes "?".
         /// </summary>
-        internal static string MethodName(MethodBase t)
+        internal static string MethodName(MethodBase m)
         {
             var sb = new StringBuilder();
-            sb.Append(ApiExtractor.TypeName(t.DeclaringType)).Append("::").Append(t.Name);
-            if (t.IsGenericMethod)
+            sb.Append(ApiExtractor.TypeName(m.DeclaringType)).Append("::").Append(m.Name);
+            if (m.IsGenericMethod)
             {
                 sb.Append('<');
-                try { foreach (var a in t.GetGenericArguments()) sb.Append(ApiExtractor.TypeName(a)).Append(','); }
+                try { foreach (var a in m.GetGenericArguments()) sb.Append(ApiExtractor.TypeName(a)).Append(','); }
                 catch { sb.Append('?'); }
                 sb.Append('>');
             }
             sb.Append('(');
-            try { foreach (var p in t.GetParameters()) sb.Append(ApiExtractor.TypeName(p.ParameterType)).Append(','); }
+            try { foreach (var p in m.GetParameters()) sb.Append(ApiExtractor.TypeName(p.ParameterType)).Append(','); }
             catch { sb.Append('?'); }
             sb.Append(')');
             return sb.ToString();
