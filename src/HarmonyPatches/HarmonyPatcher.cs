@@ -249,8 +249,7 @@ namespace LorbeLia.HarmonyPatches
                 {
                     // A throw from one class is caught here, so the classes after it are still
                     // processed.
-                    int result = SafePatchClass(harmony, type, patchAttrs);
-                    totalPatched += result;
+                    totalPatched += SafePatchClass(harmony, type, patchAttrs);
                 }
                 catch (Exception ex)
                 {

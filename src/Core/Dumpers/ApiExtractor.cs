@@ -269,11 +269,11 @@ public class ApiExtractor : IDataExtractor
         // Top-level types can only be public or internal.
         o["Visibility"] = t.IsNested ? (t.IsNestedPublic ? "public" : t.IsNestedFamily ? "protected" : t.IsNestedAssembly ? "internal" : t.IsNestedFamORAssem ? "protected internal" : t.IsNestedFamANDAssem ? "private protected" : "private") : (t.IsPublic ? "public" : "internal");
         o["IsGenericType"] = t.IsGenericType;
-        if (t.IsGenericType) o["GenericArguments"] = new JArray((object)t.GetGenericArguments().Select(a => a.Name).ToList());
+        if (t.IsGenericType) o["GenericArguments"] = new JArray(t.GetGenericArguments().Select(a => a.Name).ToList());
         o["BaseType"] = TypeName(t.BaseType);
-        o["InheritanceChain"] = new JArray((object)ApiDumpWriter.GetInheritanceChain(t).Skip(1).Select(TypeName).ToList());
-        o["Implements"] = new JArray((object)t.GetInterfaces().Select(TypeName).OrderBy(s => s, StringComparer.Ordinal).ToList());
-        o["Attributes"] = new JArray((object)ApiDumpWriter.SafeGetCustomAttributes(t).OrderBy(s => s, StringComparer.Ordinal).ToList());
+        o["InheritanceChain"] = new JArray(ApiDumpWriter.GetInheritanceChain(t).Skip(1).Select(TypeName).ToList());
+        o["Implements"] = new JArray(t.GetInterfaces().Select(TypeName).OrderBy(s => s, StringComparer.Ordinal).ToList());
+        o["Attributes"] = new JArray(ApiDumpWriter.SafeGetCustomAttributes(t).OrderBy(s => s, StringComparer.Ordinal).ToList());
 
         if (t.IsEnum)
         {
@@ -378,7 +378,7 @@ public class ApiExtractor : IDataExtractor
 
         // Nested types are listed by short name only. Each one gets its own full entry when it is
         // dumped as a type.
-        o["NestedTypes"] = new JArray((object)t.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
+        o["NestedTypes"] = new JArray(t.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
             .Where(n => !IsCompilerGenerated(n)).Select(n => n.Name).OrderBy(s => s, StringComparer.Ordinal).ToList());
 
         JObject unity = new();
